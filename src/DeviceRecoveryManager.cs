@@ -208,6 +208,8 @@ namespace OBLAVAN.DeviceRecovery.Managers
             if (!deviceSpecificImageFolder.Exists)
             {
                 deviceSpecificImageFolder.Create();
+                // Mono keeps the cached "does not exist" state, which MoveTo below would act on.
+                deviceSpecificImageFolder.Refresh();
             }
 
             string finalImagePath = deviceSpecificImageFolder.FullName;
