@@ -587,9 +587,13 @@ namespace OBLAVAN.DeviceRecovery.Managers
             {
                 try
                 {
-                    // Setting Name throws if the pool thread already has one; that would abort the
-                    // run through the catch.
-                    Thread.CurrentThread.Name = "Device Recovery Thread";
+                    // A pool thread keeps the name an earlier recovery gave it, and a name can be
+                    // set only once.
+                    const string threadName = "Device Recovery Thread";
+                    if (Thread.CurrentThread.Name != threadName)
+                    {
+                        Thread.CurrentThread.Name = threadName;
+                    }
 
                     FireRecoveryStartingEvent();
 
@@ -670,9 +674,10 @@ namespace OBLAVAN.DeviceRecovery.Managers
                 finally
                 {
                     // Raised on every path, including the early return, with successful true only
-                    // when both tools exited with zero.
-                    FireRecoveryCompletedEvent(successful);
+                    // when both tools exited with zero; after the field is cleared, so that a
+                    // recovery begun by a subscriber keeps its own log.
                     _log = null;
+                    FireRecoveryCompletedEvent(successful);
                 }
             }
         }
