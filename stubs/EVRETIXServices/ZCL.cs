@@ -19,11 +19,11 @@ namespace EVRETIXServices
             foreach (string rawLine in text.Split('\n'))
             {
                 string line = rawLine.Trim();
-                int equals = line.IndexOf('=');
                 if (line.Length == 0)
                 {
                     continue;
                 }
+                int equals = line.IndexOf('=');
                 if (equals < 0)
                 {
                     current = new Statement(line);

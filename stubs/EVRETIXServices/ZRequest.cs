@@ -27,7 +27,6 @@ namespace EVRETIXServices
         public ZResponse GetResponse()
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URI);
-            request.Method = "GET";
             request.UserAgent = _userAgent.ToString();
             return new ZResponse((HttpWebResponse)request.GetResponse());
         }

@@ -10,9 +10,9 @@ namespace EVRETIXServices
     /// </summary>
     public class ZUserAgent
     {
-        private readonly List<object> _parts = new List<object>();
+        private readonly List<ZUserAgentString> _parts = new List<ZUserAgentString>();
 
-        public void Add(object userAgentString)
+        public void Add(ZUserAgentString userAgentString)
         {
             _parts.Add(userAgentString);
         }
@@ -23,48 +23,45 @@ namespace EVRETIXServices
         }
     }
 
-    public class ZDeviceOSUserAgentString
+    /// <summary>
+    /// One part of the user agent, as "product/version (comment)".
+    /// </summary>
+    public abstract class ZUserAgentString
     {
         private readonly string _text;
 
+        protected ZUserAgentString(string product, Version version, string comment)
+        {
+            _text = string.Format("{0}/{1} ({2})", product, version, comment);
+        }
+
+        public override string ToString()
+        {
+            return _text;
+        }
+    }
+
+    public class ZDeviceOSUserAgentString : ZUserAgentString
+    {
         public ZDeviceOSUserAgentString(string deviceId, Version kernelVersion)
+            : base("DeviceOS", kernelVersion, deviceId)
         {
-            _text = string.Format("DeviceOS/{0} ({1})", kernelVersion, deviceId);
-        }
-
-        public override string ToString()
-        {
-            return _text;
         }
     }
 
-    public class ZDeviceZAPUserAgentString
+    public class ZDeviceZAPUserAgentString : ZUserAgentString
     {
-        private readonly string _text;
-
         public ZDeviceZAPUserAgentString(Version zapVersion)
+            : base("ZAP", zapVersion, "device")
         {
-            _text = "ZAP/" + zapVersion;
-        }
-
-        public override string ToString()
-        {
-            return _text;
         }
     }
 
-    public class ZAppUserAgentString
+    public class ZAppUserAgentString : ZUserAgentString
     {
-        private readonly string _text;
-
         public ZAppUserAgentString(string appType, Version appVersion, string brand)
+            : base(appType, appVersion, brand)
         {
-            _text = string.Format("{0}/{1} ({2})", appType, appVersion, brand);
-        }
-
-        public override string ToString()
-        {
-            return _text;
         }
     }
 }
