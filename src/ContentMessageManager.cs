@@ -40,12 +40,12 @@ namespace OBLAVAN.DeviceRecovery.Managers
             if (ContentMessageUpdated != null)
             {
                 string url = _contentMessagesMap[messageType];
-                string pathToContent = this.CreateContentMessageDirectory(url);
+                string pathToContent = this.GetContentMessagePath(url);
                 ContentMessageUpdated(pathToContent);
             }
         }
 
-        private string CreateContentMessageDirectory(string filename)
+        private string GetContentMessagePath(string filename)
         {
             try
             {

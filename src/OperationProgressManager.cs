@@ -15,7 +15,7 @@ namespace OBLAVAN.DeviceRecovery.Managers
         /// Timer maximums are given in milliseconds and divided by this into ticks, e.g. 60000
         /// becomes 60.
         /// </summary>
-        private const int ProgressMaximumDividend = 1000;
+        private const int ProgressMaximumDivisor = 1000;
 
         private object _syncRoot = new object();
         private int _operationProgressCurrentValue;
@@ -108,7 +108,7 @@ namespace OBLAVAN.DeviceRecovery.Managers
         {
             this.EndOperationTimer();
 
-            this.Maximum = max / ProgressMaximumDividend;
+            this.Maximum = max / ProgressMaximumDivisor;
 
             FireOperationProgressUpdatedEvent(0);
 

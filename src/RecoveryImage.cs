@@ -141,8 +141,8 @@ namespace OBLAVAN.DeviceRecovery.Managers
             get
             {
                 // Lower-cased so the folder name does not depend on the letter case of the id.
-                string lowerCaseDeviceType = _deviceId.Substring(0, DeviceTypeLength);
-                return lowerCaseDeviceType.ToLowerInvariant();
+                string deviceType = _deviceId.Substring(0, DeviceTypeLength);
+                return deviceType.ToLowerInvariant();
             }
         }
 

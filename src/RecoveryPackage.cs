@@ -18,13 +18,13 @@ namespace OBLAVAN.DeviceRecovery.Managers
         public RecoveryPackage(string deviceId)
         {
             _deviceId = deviceId;
-            string squashImageName = Properties.Settings.Default.DefaultFirmwareImageName;
+            string firmwareImageName = Properties.Settings.Default.DefaultFirmwareImageName;
             string filesystemImageName = Properties.Settings.Default.DefaultFileSystemImageName;
             string platformImageName =  Properties.Settings.Default.DefaultPlatformImageName;
             string platformSignatureImageName = Properties.Settings.Default.DefaultPlatformSignatureImageName;
             // Each image reads its stored path from the registry value named here and takes its
             // default file name from settings. An id that is not 32 characters long throws here.
-            _recoveryImagesList.Add(new RecoveryImage(deviceId, RecoveryImage.ImageType.firmwareUrl, "vmlinux.srr", squashImageName));
+            _recoveryImagesList.Add(new RecoveryImage(deviceId, RecoveryImage.ImageType.firmwareUrl, "vmlinux.srr", firmwareImageName));
             _recoveryImagesList.Add(new RecoveryImage(deviceId, RecoveryImage.ImageType.filesystemUrl, "initrd.srr", filesystemImageName));
             _recoveryImagesList.Add(new RecoveryImage(deviceId, RecoveryImage.ImageType.platformUrl, "ZAPImagePath", platformImageName));
             _recoveryImagesList.Add(new RecoveryImage(deviceId, RecoveryImage.ImageType.platformSignatureUrl, "ZAPSignature", platformSignatureImageName));

@@ -16,10 +16,10 @@ namespace OBLAVAN.DeviceRecovery.Managers
             {
                 // The delegate is copied first so a handler unsubscribing between the null check
                 // and the call cannot cause a null invoke. Handler exceptions are swallowed.
-                StatusMessageUpdatedHandler verboseStatusMessage = StatusMessageUpdated;
-                if (verboseStatusMessage != null)
+                StatusMessageUpdatedHandler statusMessageUpdated = StatusMessageUpdated;
+                if (statusMessageUpdated != null)
                 {
-                    verboseStatusMessage(message);
+                    statusMessageUpdated(message);
                 }
 
             }
