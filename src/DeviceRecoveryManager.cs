@@ -735,7 +735,7 @@ namespace OBLAVAN.DeviceRecovery.Managers
                             }
 
                             string id = idParts[1];
-                            if (id.Length != 32)
+                            if (id.Length != RecoveryImage.DeviceIdLength)
                             {
                                 break;
                             }
@@ -744,9 +744,9 @@ namespace OBLAVAN.DeviceRecovery.Managers
                             // the ID, e.g. "0ABC" plus characters 5–32 of the read ID; any other
                             // length is ignored.
                             if (!string.IsNullOrEmpty(RecoveryImageSettings.SpoofedDeviceType) &&
-                                RecoveryImageSettings.SpoofedDeviceType.Length == 4 )
+                                RecoveryImageSettings.SpoofedDeviceType.Length == RecoveryImage.DeviceTypeLength )
                             {
-                                deviceId = RecoveryImageSettings.SpoofedDeviceType + id.Substring(4);
+                                deviceId = RecoveryImageSettings.SpoofedDeviceType + id.Substring(RecoveryImage.DeviceTypeLength);
                             }
                             else
                             {
@@ -772,7 +772,7 @@ namespace OBLAVAN.DeviceRecovery.Managers
         /// </summary>
         private bool EarlyHardware( string deviceId )
         {
-            string typeString = deviceId.Substring(0, 4);
+            string typeString = deviceId.Substring(0, RecoveryImage.DeviceTypeLength);
             return EarlyHardwareFromSubstring( typeString );
         }
 
@@ -782,7 +782,7 @@ namespace OBLAVAN.DeviceRecovery.Managers
         /// </summary>
         private bool EarlyHardwareFromSubstring(string typeString)
         {
-            if (typeString.Length != 4)
+            if (typeString.Length != RecoveryImage.DeviceTypeLength)
             {
                 throw new ArgumentOutOfRangeException("typeString", typeString, "must be a 4 character (16 bit) hex number");
             }
