@@ -123,21 +123,16 @@ namespace OBLAVAN.DeviceRecovery.Managers
         {
             ZUserAgent userAgent = new ZUserAgent();
 
-            ZDeviceOSUserAgentString osAgent = null;
-            Version kernelVersion;
-            kernelVersion = new Version(deviceInfo.KernelVersion);
-            osAgent = new ZDeviceOSUserAgentString(deviceInfo.DeviceId, kernelVersion);
+            Version kernelVersion = new Version(deviceInfo.KernelVersion);
+            ZDeviceOSUserAgentString osAgent = new ZDeviceOSUserAgentString(deviceInfo.DeviceId, kernelVersion);
             userAgent.Add(osAgent);
 
-            ZDeviceZAPUserAgentString zapAgent = null;
-            Version zapVersion;
-            zapVersion = new Version(deviceInfo.ZapVersion);
-            zapAgent = new ZDeviceZAPUserAgentString(zapVersion);
+            Version zapVersion = new Version(deviceInfo.ZapVersion);
+            ZDeviceZAPUserAgentString zapAgent = new ZDeviceZAPUserAgentString(zapVersion);
             userAgent.Add(zapAgent);
 
-            ZAppUserAgentString appAgent = null;
             string brandName = DeviceRecoveryBrand.Instance.AppServiceBrand;
-            appAgent = new ZAppUserAgentString(kAppType, BuildVersion.Version, brandName);
+            ZAppUserAgentString appAgent = new ZAppUserAgentString(kAppType, BuildVersion.Version, brandName);
             userAgent.Add(appAgent);
 
             return userAgent;
@@ -164,10 +159,9 @@ namespace OBLAVAN.DeviceRecovery.Managers
         private ZCL RequestFirmwareImagesFromService(ZUserAgent userAgent, ZDeviceInfo deviceInfo, ZAccess access)
         {
             ZCL zcl = null;
-            ZRequestRecovery request = null;
             try
             {
-                request = new ZRequestRecovery(userAgent, deviceInfo, access);
+                ZRequestRecovery request = new ZRequestRecovery(userAgent, deviceInfo, access);
 
                 string message = String.Format("Requesting images from [{0}]", request.URI);
                 SimpleLog.Logger.Info(message);
@@ -476,10 +470,9 @@ namespace OBLAVAN.DeviceRecovery.Managers
             //
             // This is the actual command
             //
-            string commandLine;
             // The image path and its signature are passed in that order, after the timeout in
             // milliseconds.
-            commandLine = string.Format("-t {0} -f \"{1}\" \"{2}\"", ZAPRecoverTimeoutMSeconds, zapImage.ImageFile.FullName, zapSignature.ImageFile.FullName);
+            string commandLine = string.Format("-t {0} -f \"{1}\" \"{2}\"", ZAPRecoverTimeoutMSeconds, zapImage.ImageFile.FullName, zapSignature.ImageFile.FullName);
 
             string copyZAPImage = string.Format("CopyZAPImageToDevice => [\"{0}\" {1}]", zapRecover, commandLine);
             _log.Write(copyZAPImage);
